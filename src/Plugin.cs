@@ -117,7 +117,7 @@ namespace ZortRichPresence
                 DiscordRpcClient discordClient = new DiscordRpcClient(DiscordApplicationId);
                 discordClient.Initialize();
                 _discordClientInstance = discordClient;
-                ClearPresence();
+                UpdatePresence();
                 ModLogger.LogInfo("Discord Rich Presence started.");
             }
             catch (TypeLoadException ex)

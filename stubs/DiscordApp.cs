@@ -137,6 +137,7 @@ public sealed class DiscordApp : IDisposable
                 }
             }
 
+            Console.WriteLine("[Discord] the client left; its presence is gone");
             Change(() => _connected = false);
         }
     }

@@ -58,29 +58,18 @@ namespace UnityEngine
         /// Takes a GameObject out of the hierarchy with its children; their MonoBehaviours get OnDestroy
         /// and their coroutines stop.
         /// </summary>
-        public static void Destroy(Object obj)
+        public static void Destroy(GameObject obj)
         {
-            if (obj == null)
+            if (obj != null)
             {
-                return;
+                obj.transform.SetParent(null);
+                obj.DestroyTree();
             }
-
-            if (obj is GameObject gameObject)
-            {
-                gameObject.transform.SetParent(null);
-                gameObject.DestroyTree();
-                return;
-            }
-
-            Component component = (Component)obj;
-            component.gameObject.components.Remove(component);
-            component.MarkDestroyed();
         }
 
-        public static void DontDestroyOnLoad(Object target)
+        public static void DontDestroyOnLoad(GameObject target)
         {
-            GameObject gameObject = target as GameObject ?? ((Component)target).gameObject;
-            gameObject.rootScene = SceneManager.DontDestroyOnLoadScene;
+            target.rootScene = SceneManager.DontDestroyOnLoadScene;
         }
 
         internal void MarkDestroyed()
@@ -362,8 +351,7 @@ namespace UnityEngine.SceneManagement
 
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public static class SceneManager

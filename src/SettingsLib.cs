@@ -214,7 +214,7 @@ namespace ZortRichPresence
             SetLabel(row, labelText);
             // The label is written again for 30 frames, in case components on the cloned row
             // overwrite the text after creation.
-            _host.StartCoroutine(ApplyLabelNextFrame(row, labelText));
+            _host.StartCoroutine(ReapplyLabelForFrames(row, labelText));
         }
 
         private static void SetLabel(GameObject row, string labelText)
@@ -238,7 +238,7 @@ namespace ZortRichPresence
             }
         }
 
-        private static IEnumerator ApplyLabelNextFrame(GameObject row, string labelText)
+        private static IEnumerator ReapplyLabelForFrames(GameObject row, string labelText)
         {
             for (int i = 0; i < 30 && row != null; i++)
             {

@@ -162,8 +162,8 @@ namespace ZortRichPresence
         }
 
         /// <summary>
-        /// The three display settings only rebuild the presence from cached text, since buttons and
-        /// difficulty are read at send time.
+        /// The three display settings only re-send the cached text: buttons are read at send time,
+        /// while difficulty shows once the state text is next built.
         /// </summary>
         private void OnSteamProfileSettingChanged(bool enabled)
         {
